@@ -1,0 +1,27 @@
+/*
+ * Printer kinds, payment failure reasons with None as the default, and whether a payment comes
+ * from an item or scrap.
+ */
+namespace VanillaPP.HallowedPrinters
+{
+    public enum PrinterKind
+    {
+        Normal,
+        Quality,
+    }
+
+    public enum PaymentError
+    {
+        None,
+        InvalidInputs,
+        NoValidPayment,
+        InvalidGrade,
+        InvalidPool,
+    }
+
+    public enum SourceKind
+    {
+        HallowedItem,
+        HallowedScrap,
+    }
+}
