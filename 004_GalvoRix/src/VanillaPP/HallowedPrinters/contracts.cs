@@ -1,6 +1,6 @@
 /*
  * Printer kinds, payment failure reasons with None as the default, and whether a payment comes
- * from an item or scrap.
+ * from an item, scrap or regenerating scrap.
  */
 namespace VanillaPP.HallowedPrinters
 {
@@ -23,5 +23,6 @@ namespace VanillaPP.HallowedPrinters
     {
         HallowedItem,
         HallowedScrap,
+        Regenerating,
     }
 }
