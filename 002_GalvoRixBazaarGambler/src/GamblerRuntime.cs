@@ -577,6 +577,36 @@ namespace GalvoRix.BazaarGambler
         }
 
         /// <summary>
+        /// After the wheel of the chest being generated has its entries, sends that roll (network id,
+        /// family, each entry's pickup value and end time) to every client, then clears the
+        /// generation state so later drop-table calls run unchanged.
+        /// </summary>
+        private static void GenerateEntriesPostfix(RouletteChestController __instance)
+        {
+            if (!generatingController || generatingController != __instance) return;
+            try
+            {
+                if (TryGetFamily(__instance, out GamblerFamily family) && entriesField.GetValue(__instance) is Array entries && entries.Length > 0)
+                {
+                    int[] pickups = new int[entries.Length];
+                    float[] endTimes = new float[entries.Length];
+                    for (int index = 0; index < entries.Length; index++)
+                    {
+                        object entry = entries.GetValue(index);
+                        pickups[index] = ((UniquePickup)AccessTools.Field(entry.GetType(), "pickup").GetValue(entry)).pickupIndex.value;
+                        endTimes[index] = ((Run.FixedTimeStamp)AccessTools.Field(entry.GetType(), "endTime").GetValue(entry)).t;
+                    }
+                    NetworkIdentity identity = __instance.GetComponent<NetworkIdentity>();
+                    plugin.StartCoroutine(SendRollSequenceRepeated(identity ? identity.netId.Value : 0, family, pickups, endTimes));
+                }
+            }
+            finally
+            {
+                generatingController = null; generatingPool = null; generatingQualitySlots.Clear(); generatingEntryIndex = 0;
+            }
+        }
+
+        /// <summary>
         /// Sends the roll to each client connection once. Users sharing a connection are grouped by
         /// connection ID, so that connection gets a single message.
         /// </summary>

@@ -79,7 +79,7 @@ namespace GalvoRix.Update1
             var taken = (int)itemsTakenField.GetValue(__instance) + 1;
             itemsTakenField.SetValue(__instance, taken);
             PurchaseInteraction.CreateItemTakenOrb(body.corePosition, controller.gameObject, paid.itemIndex);
-            if (scrap != null && scrap.Grade != ScrapGrade.None)
+            if (scrap != null && scrap.Grade != ScrapGrade.Normal)
             {
                 HexQualityIntegration.RecordBazaarScrapGrade(__instance, (int)scrap.Grade - 1);
             }
@@ -165,12 +165,36 @@ namespace GalvoRix.Update1
         private static Sprite hallowedIcon;
         private static Sprite voidIcon;
 
+        internal static void Register(ManualLogSource logger)
+        {
+            log = logger;
+            foreach (var specification in ScrapRegistryPlan.All())
+            {
+                var item = ScriptableObject.CreateInstance<ItemDef>();
+                item.name = specification.InternalName;
+                item.nameToken = specification.InternalName.ToUpperInvariant() + "_NAME";
+                item.pickupToken = specification.InternalName.ToUpperInvariant() + "_PICKUP";
+                item.descriptionToken = specification.InternalName.ToUpperInvariant() + "_DESC";
+                LanguageAPI.Add(item.nameToken, DisplayName(specification));
+                LanguageAPI.Add(item.pickupToken, Description(specification));
+                LanguageAPI.Add(item.descriptionToken, Description(specification));
+                item.pickupIconSprite = LoadIcon(specification.Pool);
+                item.tags = new[] { ItemTag.Scrap };
+                item.canRemove = true;
+                item.tier = ItemTier.NoTier;
+                ContentAddition.AddItemDef(item);
+                definitions[specification.InternalName] = item;
+                specifications[item] = specification;
+            }
+            RoR2Application.onLoad += HydrateVisuals;
+        }
+
         internal static void Uninstall() => RoR2Application.onLoad -= HydrateVisuals;
 
         internal static bool TryPay(Inventory inventory, ScrapPool pool, ScrapGrade grade)
         {
             if (!NetworkServer.active || !inventory) return false;
-            var definition = Find(pool, ScrapForm.Normal, grade);
+            var definition = Find(pool, ScrapForm.Standard, grade);
             if (!definition || inventory.GetItemCountPermanent(definition.itemIndex) <= 0) return false;
             inventory.RemoveItemPermanent(definition.itemIndex, 1);
             return true;
@@ -178,7 +202,7 @@ namespace GalvoRix.Update1
 
         internal static bool CanPay(Inventory inventory, ScrapPool pool, ScrapGrade grade)
         {
-            var definition = Find(pool, ScrapForm.Normal, grade);
+            var definition = Find(pool, ScrapForm.Standard, grade);
             return inventory && definition && inventory.GetItemCountPermanent(definition.itemIndex) > 0;
         }
 
@@ -188,7 +212,7 @@ namespace GalvoRix.Update1
             var total = 0;
             foreach (ScrapGrade grade in Enum.GetValues(typeof(ScrapGrade)))
             {
-                var definition = Find(pool, ScrapForm.Normal, grade);
+                var definition = Find(pool, ScrapForm.Standard, grade);
                 if (definition) total += inventory.GetItemCountPermanent(definition.itemIndex);
             }
             return total;
@@ -200,7 +224,7 @@ namespace GalvoRix.Update1
             if (!NetworkServer.active || !inventory) return false;
             foreach (ScrapGrade grade in Enum.GetValues(typeof(ScrapGrade)))
             {
-                var definition = Find(pool, ScrapForm.Normal, grade);
+                var definition = Find(pool, ScrapForm.Standard, grade);
                 if (!definition || inventory.GetItemCountPermanent(definition.itemIndex) <= 0) continue;
                 inventory.RemoveItemPermanent(definition.itemIndex, 1);
                 paidItem = definition;
@@ -228,14 +252,14 @@ namespace GalvoRix.Update1
         {
             foreach (ScrapPool pool in Enum.GetValues(typeof(ScrapPool)))
             {
-                var baseItem = Find(pool, ScrapForm.Normal, ScrapGrade.None);
+                var baseItem = Find(pool, ScrapForm.Standard, ScrapGrade.Normal);
                 if (!baseItem) throw new InvalidOperationException("Missing permanent Scrap for " + pool);
                 var group = args.CreateItemQualityGroup(baseItem);
                 qualityGroups[pool] = group;
-                group.SetItemDef(Find(pool, ScrapForm.Normal, ScrapGrade.Uncommon), QualityTier.Uncommon);
-                group.SetItemDef(Find(pool, ScrapForm.Normal, ScrapGrade.Rare), QualityTier.Rare);
-                group.SetItemDef(Find(pool, ScrapForm.Normal, ScrapGrade.Epic), QualityTier.Epic);
-                group.SetItemDef(Find(pool, ScrapForm.Normal, ScrapGrade.Legendary), QualityTier.Legendary);
+                group.SetItemDef(Find(pool, ScrapForm.Standard, ScrapGrade.Uncommon), QualityTier.Uncommon);
+                group.SetItemDef(Find(pool, ScrapForm.Standard, ScrapGrade.Rare), QualityTier.Rare);
+                group.SetItemDef(Find(pool, ScrapForm.Standard, ScrapGrade.Epic), QualityTier.Epic);
+                group.SetItemDef(Find(pool, ScrapForm.Standard, ScrapGrade.Legendary), QualityTier.Legendary);
             }
             log.LogInfo("SCRAP_QUALITY_READY: permanent Scrap Quality grades registered at NoTier and excluded from all natural drop lists.");
         }
@@ -328,11 +352,11 @@ namespace GalvoRix.Update1
         }
 
         private static string DisplayName(ScrapDefinition spec) =>
-            (spec.Grade == ScrapGrade.None ? string.Empty : spec.Grade + " ") + spec.Pool + " Scrap";
+            (spec.Grade == ScrapGrade.Normal ? string.Empty : spec.Grade + " ") + spec.Pool + " Scrap";
 
         private static string Description(ScrapDefinition spec)
         {
-            var quality = spec.Grade == ScrapGrade.None ? "normal grade" : spec.Grade + " Quality grade";
+            var quality = spec.Grade == ScrapGrade.Normal ? "normal grade" : spec.Grade + " Quality grade";
             return spec.Pool + " Scrap (" + quality + "). Created by scrapping a matching item, accepted by the Bazaar Hallowed Cauldron, and consumed on use.";
         }
     }
@@ -364,14 +388,14 @@ namespace GalvoRix.Update1
             helpText = "Give one permanent normal Hallowed Scrap for Bazaar cauldron testing.")]
         public static void GiveHallowedScrap(RoR2.ConCommandArgs args)
         {
-            Give(args, ScrapRuntimeRegistry.Find(ScrapRegistration.ScrapPool.Hallowed, ScrapRegistration.ScrapForm.Normal, ScrapRegistration.ScrapGrade.None));
+            Give(args, ScrapRuntimeRegistry.Find(ScrapRegistration.ScrapPool.Hallowed, ScrapRegistration.ScrapForm.Standard, ScrapRegistration.ScrapGrade.Normal));
         }
 
         [RoR2.ConCommand(commandName = "vpp_give_void_scrap", flags = RoR2.ConVarFlags.ExecuteOnServer,
             helpText = "Give one permanent normal Void Scrap for Bazaar cauldron testing.")]
         public static void GiveVoidScrap(RoR2.ConCommandArgs args)
         {
-            Give(args, ScrapRuntimeRegistry.Find(ScrapRegistration.ScrapPool.Void, ScrapRegistration.ScrapForm.Normal, ScrapRegistration.ScrapGrade.None));
+            Give(args, ScrapRuntimeRegistry.Find(ScrapRegistration.ScrapPool.Void, ScrapRegistration.ScrapForm.Standard, ScrapRegistration.ScrapGrade.Normal));
         }
 
         [RoR2.ConCommand(commandName = "vpp_give_hallowed_quality", flags = RoR2.ConVarFlags.ExecuteOnServer,

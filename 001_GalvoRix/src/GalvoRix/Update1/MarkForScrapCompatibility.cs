@@ -108,7 +108,7 @@ namespace GalvoRix.Update1
                 return;
             }
 
-            ItemDef output = ScrapRuntimeRegistry.Find(pool, ScrapRegistration.ScrapForm.Item, grade);
+            ItemDef output = ScrapRuntimeRegistry.Find(pool, ScrapRegistration.ScrapForm.Standard, grade);
             Interactor interactor = interactorField == null ? null : interactorField.GetValue(__instance) as Interactor;
             CharacterBody body = interactor ? interactor.GetComponent<CharacterBody>() : null;
             Inventory inventory = body ? body.inventory : null;
@@ -158,36 +158,36 @@ namespace GalvoRix.Update1
         {
             // Out parameters need values even when false is returned; callers ignore them in that
             // case.
-            pool = ScrapRegistration.ScrapPool.VoidScrap;
-            grade = ScrapRegistration.ScrapGrade.White;
+            pool = ScrapRegistration.ScrapPool.Void;
+            grade = ScrapRegistration.ScrapGrade.Normal;
             if (!item)
             {
                 return false;
             }
 
-            // The grade follows the item's own quality tier, e.g. Rare gives Red; any tier not
-            // listed, including none, gives White.
+            // The grade follows the item's own quality tier, e.g. Rare gives Rare; any tier not
+            // listed, including none, gives Normal.
             ItemQualities.QualityTier quality = ItemQualities.QualityCatalog.GetQualityTier(item.itemIndex);
             switch (quality)
             {
-                case ItemQualities.QualityTier.Uncommon: grade = ScrapRegistration.ScrapGrade.Green; break;
-                case ItemQualities.QualityTier.Rare: grade = ScrapRegistration.ScrapGrade.Red; break;
-                case ItemQualities.QualityTier.Epic: grade = ScrapRegistration.ScrapGrade.Yellow; break;
-                case ItemQualities.QualityTier.Legendary: grade = ScrapRegistration.ScrapGrade.Orange; break;
-                default: grade = ScrapRegistration.ScrapGrade.White; break;
+                case ItemQualities.QualityTier.Uncommon: grade = ScrapRegistration.ScrapGrade.Uncommon; break;
+                case ItemQualities.QualityTier.Rare: grade = ScrapRegistration.ScrapGrade.Rare; break;
+                case ItemQualities.QualityTier.Epic: grade = ScrapRegistration.ScrapGrade.Epic; break;
+                case ItemQualities.QualityTier.Legendary: grade = ScrapRegistration.ScrapGrade.Legendary; break;
+                default: grade = ScrapRegistration.ScrapGrade.Normal; break;
             }
             // Void tiers are checked before the quality groups, so a void item that is also in a
-            // group always goes to VoidScrap.
+            // group always goes to the Void pool.
             if (item.tier == ItemTier.VoidTier1 || item.tier == ItemTier.VoidTier2 || item.tier == ItemTier.VoidTier3)
             {
-                pool = ScrapRegistration.ScrapPool.VoidScrap;
+                pool = ScrapRegistration.ScrapPool.Void;
                 return true;
             }
 
             foreach (KeyValuePair<string, ItemQualities.ItemQualityGroup> pair in QualityVariants.Groups)
             {
                 // Keys starting with "Hex:" and null groups are skipped; an item matching a
-                // group's base index or any of its four tier indices goes to HallowedScrap.
+                // group's base index or any of its four tier indices goes to the Hallowed pool.
                 if (pair.Key.StartsWith("Hex:", StringComparison.Ordinal) || pair.Value == null)
                 {
                     continue;
@@ -199,7 +199,7 @@ namespace GalvoRix.Update1
                     item.itemIndex == group.GetItemIndex(ItemQualities.QualityTier.Epic) ||
                     item.itemIndex == group.GetItemIndex(ItemQualities.QualityTier.Legendary))
                 {
-                    pool = ScrapRegistration.ScrapPool.HallowedScrap;
+                    pool = ScrapRegistration.ScrapPool.Hallowed;
                     return true;
                 }
             }

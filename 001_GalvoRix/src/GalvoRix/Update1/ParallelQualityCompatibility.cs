@@ -174,7 +174,7 @@ namespace GalvoRix.Update1 {
             // Every matching spawn asks for a proposal, and the card is replaced only when the
             // proposal says quality; the proposal itself is kept so the same one can be completed
             // after the spawn.
-            var proposal = fairness.ProposeChest(replaceWithQuality: true);
+            var proposal = fairness.ProposeChest(qualitySpawnCardAvailable: true);
             __state = new SpawnState { Proposal = proposal, Quality = proposal.IsQuality, Eligible = true };
             if (proposal.IsQuality) {
                 // Size is preserved: the small chest card becomes quality chest 1 and the large
@@ -222,7 +222,7 @@ namespace GalvoRix.Update1 {
             if (users.Length == 0) {
                 return null;
             }
-            var selected = fairness.ChooseOwner(users.Select(UserId), requireEligible: true);
+            var selected = fairness.ChooseOwner(users.Select(UserId), qualityChest: true);
             return users.FirstOrDefault(x => UserId(x) == selected);
         }
 
@@ -342,7 +342,7 @@ namespace GalvoRix.Update1 {
         /// CreatePotentialServer.
         /// </summary>
         [ThreadStatic] private static bool grantingHexes;
-        [ThreadStatic] private static int rewardGrade;
+        [ThreadStatic] private static int? rewardGrade;
         [ThreadStatic] private static bool rewardReplaced;
         private static MethodInfo rollQuality;
 
@@ -448,7 +448,7 @@ namespace GalvoRix.Update1 {
                     if (source != null && hallowedGroupsByBase.TryGetValue(source.itemIndex, out group)) {
                         // If the group has no item for that tier, None is returned and the loop
                         // moves on to the next option.
-                        var item = group.GetItemIndex(ToTier(rewardGrade));
+                        var item = group.GetItemIndex(ToTier(rewardGrade.Value));
                         if (item != RoR2.ItemIndex.None) {
                             // Options are array elements edited through a copy, so the changed
                             // copy is written back into the array.
@@ -530,7 +530,7 @@ namespace GalvoRix.Update1 {
             }
             var total = 0;
             foreach (var pair in groupsByBase) {
-                total += inventory.GetItemCountEffective(pair.Key);
+                total += inventory.GetItemCountPermanent(pair.Key);
                 foreach (var item in new[] { pair.Value }) {
                     for (var grade = 0; grade < 4; grade++) {
                         var quality = item.GetItemIndex(ToTier(grade));
@@ -555,7 +555,7 @@ namespace GalvoRix.Update1 {
             __state.Inventory = inventory;
             foreach (var pair in groupsByBase) {
                 var baseItem = pair.Key;
-                __state.OriginalBaseCounts[baseItem] = inventory.GetItemCountEffective(baseItem);
+                __state.OriginalBaseCounts[baseItem] = inventory.GetItemCountPermanent(baseItem);
                 foreach (var group in new[] { pair.Value }) {
                     for (var grade = 0; grade < 4; grade++) {
                         var quality = group.GetItemIndex(ToTier(grade));
