@@ -78,10 +78,11 @@ namespace RoR2
 
         private void Awake() => instance = this;
 
-        /// <summary>Registers the [ConCommand] static methods of every loaded assembly.</summary>
+        /// <summary>Registers the [ConCommand] static methods of every loaded assembly that can hold one.</summary>
         internal void RegisterCommands()
         {
-            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic &&
+                (a == typeof(Console).Assembly || a.GetReferencedAssemblies().Any(n => n.Name == typeof(Console).Assembly.GetName().Name))))
             {
                 Type[] types;
                 try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }

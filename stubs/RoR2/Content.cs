@@ -414,6 +414,19 @@ namespace RoR2
             return user;
         }
 
+        /// <summary>A player leaves: their body, master and network user are gone.</summary>
+        public static void RemovePlayer(NetworkUser user)
+        {
+            if (!user) return;
+            if (user.master)
+            {
+                if (user.master.GetBodyObject()) UnityEngine.Object.DestroyImmediate(user.master.GetBodyObject());
+                UnityEngine.Object.DestroyImmediate(user.master.gameObject);
+            }
+            LocalUserManager.localUsers.Remove(user.localUser);
+            UnityEngine.Object.DestroyImmediate(user.gameObject);
+        }
+
         private static float SpawnHeight => SceneCatalog.mostRecentSceneDef && SceneCatalog.mostRecentSceneDef.isBazaar ? -26f : 0f;
 
         private static void CreateMaster(NetworkUser user)
