@@ -3,6 +3,7 @@
 // scrappable rule, LookingGlass' ping stats and ZalvalorDonations' legacy void donation.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
 using RoR2;
@@ -128,6 +129,7 @@ namespace ZalvalorDonations
     public static class VoidDonation
     {
         /// <summary>Places the old void donation altar in the bazaar.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SceneLoaded(Scene scene, LoadSceneMode mode)
         {
             if (!NetworkServer.active || scene.name.IndexOf("bazaar", StringComparison.OrdinalIgnoreCase) < 0) return;
