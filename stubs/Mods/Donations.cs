@@ -70,7 +70,7 @@ namespace BazaarIsMyHaven
         {
             Dictionary<PickupIndex, int> reward = null;
             int amount = 0;
-            if (!BazaarDonate.TryGetReward(player, BazaarDonate.DonationCount(player) + 1, ref reward, ref amount)) return;
+            if (!BazaarDonate.TryGetReward(player, BazaarDonate.DonationCount(GetComponent<PurchaseInteraction>()) + 1, ref reward, ref amount)) return;
             shownReward = reward;
             Apply(gameObject);
         }
@@ -78,12 +78,13 @@ namespace BazaarIsMyHaven
 
     public static class BazaarDonate
     {
-        private static readonly Dictionary<PlayerCharacterMasterController, int> donations = new Dictionary<PlayerCharacterMasterController, int>();
+        /// <summary>Donations made at each altar, by every player: the next one's count sets its reward.</summary>
+        private static readonly Dictionary<PurchaseInteraction, int> donations = new Dictionary<PurchaseInteraction, int>();
         private static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus(17);
 
-        public static int DonationCount(PlayerCharacterMasterController player) => player && donations.TryGetValue(player, out int count) ? count : 0;
+        public static int DonationCount(PurchaseInteraction altar) => altar && donations.TryGetValue(altar, out int count) ? count : 0;
 
-        /// <summary>A donation: the player's count goes up and they get the reward rolled for it.</summary>
+        /// <summary>A donation: the altar's count goes up and the player gets the reward rolled for it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void PurchaseInteraction_OnInteractionBegin(Action<PurchaseInteraction, Interactor> orig, PurchaseInteraction self, Interactor activator)
         {
@@ -91,8 +92,8 @@ namespace BazaarIsMyHaven
             CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
             PlayerCharacterMasterController player = body && body.master ? body.master.playerCharacterMasterController : null;
             if (!player) return;
-            int count = DonationCount(player) + 1;
-            donations[player] = count;
+            int count = DonationCount(self) + 1;
+            donations[self] = count;
             Dictionary<PickupIndex, int> reward = null;
             int amount = 0;
             if (TryGetReward(player, count, ref reward, ref amount)) GiveReward(body.master, reward, amount);

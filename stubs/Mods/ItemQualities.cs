@@ -204,6 +204,8 @@ namespace ItemQualities.ContentManagement
         public static event LoadContentAsyncDelegate LoadContentAsync;
         internal static readonly List<ItemDef> madeVariants = new List<ItemDef>();
         private static readonly ItemTier[] gradedTiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss, ItemTier.VoidTier1, ItemTier.VoidTier2, ItemTier.VoidTier3 };
+        /// <summary>Game items the mod has no quality behaviour for: they get no grades.</summary>
+        private static readonly string[] ungradedItems = { "ExtraLifeVoid" };
 
         public string identifier => "ItemQualities";
 
@@ -240,7 +242,7 @@ namespace ItemQualities.ContentManagement
         public IEnumerator LoadStaticContentAsync(ContentPack contentPack)
         {
             var created = new List<ItemQualityGroup>();
-            foreach (ItemDef item in GameWorld.allGameItems.Where(i => gradedTiers.Contains(i.tier) && !i.ContainsTag(ItemTag.Scrap)).ToArray())
+            foreach (ItemDef item in GameWorld.allGameItems.Where(i => gradedTiers.Contains(i.tier) && !i.ContainsTag(ItemTag.Scrap) && !ungradedItems.Contains(i.name)).ToArray())
                 CreateGroup(item, created);
             foreach (LoadContentAsyncDelegate handler in LoadContentAsync?.GetInvocationList() ?? new Delegate[0])
             {

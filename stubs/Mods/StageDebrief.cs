@@ -100,7 +100,7 @@ namespace StageDebrief.UI
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Hide()
         {
-            SetInteractive(false);
+            interactive = false;
             gameObject.SetActive(false);
         }
     }
