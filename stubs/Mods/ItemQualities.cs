@@ -1,5 +1,6 @@
 // Working replacement for ItemQualities: graded variants of items (Uncommon to Legendary) made at
-// content load, the catalog queries over them, quality chests and the tier roll.
+// content load, the catalog queries over them, quality chests, the crystal orb projectile and the
+// tier roll.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,6 +14,7 @@ using ItemQualities.ContentManagement;
 using R2API;
 using RoR2;
 using RoR2.ContentManagement;
+using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -92,6 +94,12 @@ namespace ItemQualities
         {
             public static InteractableSpawnCard QualityChest1;
             public static InteractableSpawnCard QualityChest2;
+        }
+        public static class Prefabs
+        {
+            /// <summary>The crystal orb a quality kill item throws: it leaves a crystal where it lands.</summary>
+            public static GameObject SharedSufferingOrbOnKillProjectile;
+            public static GameObject SharedSufferingOrbDeathEffect;
         }
         public static class ItemQualityGroups
         {
@@ -249,10 +257,20 @@ namespace ItemQualities.ContentManagement
                 while (load.MoveNext()) if (load.Current is IEnumerator wait) while (wait.MoveNext()) { }
             }
             CreateQualityChests();
+            CreateCrystalOrb();
             contentPack.itemDefs.AddRange(madeVariants);
             ItemQualitiesContent.ItemQualityGroups.AllGroups = QualityCatalog.groups.ToArray();
             CacheFileHelper.WriteCache("ItemGroups", "groups.txt", QualityCatalog.groups.Select(g => g.baseItem.name));
             yield break;
+        }
+
+        private static void CreateCrystalOrb()
+        {
+            GameObject projectile = GameWorld.Prefab("QualitySharedSufferingOrbOnKillProjectile", typeof(ProjectileController), typeof(ProjectileInstantiateDeployableOnImpact));
+            projectile.GetComponent<ProjectileController>().ghostPrefab = GameWorld.Prefab("QualitySharedSufferingOrbGhost");
+            projectile.GetComponent<ProjectileInstantiateDeployableOnImpact>().deployablePrefab = GameWorld.Prefab("QualitySharedSufferingOrb");
+            ItemQualitiesContent.Prefabs.SharedSufferingOrbOnKillProjectile = projectile;
+            ItemQualitiesContent.Prefabs.SharedSufferingOrbDeathEffect = GameWorld.Prefab("SharedSufferingOrbDeathEffect");
         }
 
         private static void CreateQualityChests()

@@ -109,6 +109,8 @@ namespace RoR2
         private static GameObject prefabHolder;
         private static ulong nextUserId = 76561198000000000UL;
         public static GameObject playerMasterPrefab, playerBodyPrefab, monsterBodyPrefab, shopkeeperBodyPrefab, casinoChestPrefab;
+        /// <summary>The missile that Exhaust-style items fire; its ghost is what the player sees.</summary>
+        public static GameObject rocketProjectilePrefab;
         public static InteractableSpawnCard chest1Card, chest2Card;
         public static DirectorCardCategorySelection stageInteractables;
         public static readonly List<ItemDef> hallowedItems = new List<ItemDef>(), hexItems = new List<ItemDef>();
@@ -281,6 +283,8 @@ namespace RoR2
             L.SetStringByToken("CASINOCHEST_NAME", "Adaptive Chest");
             L.SetStringByToken("CASINOCHEST_CONTEXT", "Open adaptive chest");
             Addressables.RegisterAsset("RoR2/Base/CasinoChest/CasinoChest.prefab", casinoChestPrefab);
+            rocketProjectilePrefab = Prefab("RocketProjectile", typeof(Projectile.ProjectileController));
+            rocketProjectilePrefab.GetComponent<Projectile.ProjectileController>().ghostPrefab = Prefab("RocketGhost");
 
             UnityEngine.SceneManagement.SceneManager.RegisterScene(FirstStage, scene => BuildStage(false));
             UnityEngine.SceneManagement.SceneManager.RegisterScene(Bazaar, scene => BuildStage(true));

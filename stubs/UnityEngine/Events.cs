@@ -29,8 +29,10 @@ namespace UnityEngine.Events
                 Type[] types = args.Select(a => a?.GetType()).ToArray();
                 MethodInfo method = call.target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                     .FirstOrDefault(m => m.Name == call.methodName && m.GetParameters().Length == args.Length &&
-                        m.GetParameters().Select(p => p.ParameterType).Zip(types, (p, a) => a == null || p.IsAssignableFrom(a)).All(ok => ok));
-                method?.Invoke(call.target, args);
+                        m.GetParameters().Select(p => p.ParameterType).Zip(types, (p, a) => a == null || p.IsAssignableFrom(a)).All(ok => ok))
+                    ?? call.target.GetType().GetMethod(call.methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                // Like Unity, a call may name a method without parameters (the event's arguments are then dropped).
+                method?.Invoke(call.target, method.GetParameters().Length == 0 ? null : args);
             }
         }
     }
