@@ -82,6 +82,7 @@ namespace MarkForScrap.Utils
     public static class ItemUtils
     {
         /// <summary>Ordinary removable items of the white, green, red and boss tiers, except scrap.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool IsScrappable(ItemDef itemDef) =>
             itemDef && itemDef.canRemove && !itemDef.hidden && !itemDef.ContainsTag(ItemTag.Scrap) &&
             (itemDef.tier == ItemTier.Tier1 || itemDef.tier == ItemTier.Tier2 || itemDef.tier == ItemTier.Tier3 || itemDef.tier == ItemTier.Boss);

@@ -281,12 +281,14 @@ namespace RoR2
             AddBuff(buffDef);
         }
 
-        /// <summary>Adds one stack with its own timer, up to maxStacks, leaving the others as they are.</summary>
-        public void AddTimedBuffDontRefreshDuration(BuffDef buffDef, float duration, int maxStacks)
+        /// <summary>Adds this many stacks, each with its own timer, leaving the others as they are.</summary>
+        public void AddTimedBuffDontRefreshDuration(BuffDef buffDef, float duration, int stacks)
         {
-            if (!buffDef || GetBuffCount(buffDef) >= maxStacks) return;
-            timedBuffs.Add((buffDef.buffIndex, duration));
-            AddBuff(buffDef);
+            for (int i = 0; buffDef && i < stacks; i++)
+            {
+                timedBuffs.Add((buffDef.buffIndex, duration));
+                AddBuff(buffDef);
+            }
         }
 
         private void FixedUpdate()

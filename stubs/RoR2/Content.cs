@@ -171,6 +171,7 @@ namespace RoR2
             item.name = name;
             item.tier = tier;
             item.tags = tags;
+            item.canRemove = tier < ItemTier.VoidTier1; // void, hallowed and hex items start unremovable
             string token = "ITEM_" + name.ToUpperInvariant();
             item.nameToken = token + "_NAME";
             item.pickupToken = token + "_PICKUP";

@@ -103,7 +103,7 @@ namespace EntityStates.HallowedCauldron
         public void CreatePotentialServer()
         {
             var rng = new Xoroshiro128Plus((ulong)itemsTaken + (Run.instance ? Run.instance.seed : 0UL));
-            ItemDef[] hallowed = ItemCatalog.allItemDefs.Where(d => d.tier == ItemTier.Cursed).ToArray();
+            ItemDef[] hallowed = GameWorld.hallowedItems.ToArray();
             var options = Enumerable.Range(0, Math.Min(3, hallowed.Length))
                 .Select(_ => new PickupPickerController.Option { pickup = new UniquePickup(PickupCatalog.FindPickupIndex(hallowed[rng.RangeInt(0, hallowed.Length)].itemIndex)), available = true })
                 .ToArray();
@@ -128,7 +128,7 @@ namespace EntityStates.HallowedCauldron
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SpawnHex()
         {
-            ItemDef[] hexes = ItemCatalog.allItemDefs.Where(d => d.tier == ItemTier.Hex).ToArray();
+            ItemDef[] hexes = GameWorld.hexItems.ToArray();
             if (hexes.Length == 0) return;
             ItemDef hex = hexes[rng.RangeInt(0, hexes.Length)];
             PickupDropletController.CreatePickupDroplet(new GenericPickupController.CreatePickupInfo { pickup = new UniquePickup(PickupCatalog.FindPickupIndex(hex.itemIndex)) },

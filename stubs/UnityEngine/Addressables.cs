@@ -50,6 +50,8 @@ namespace UnityEngine.AddressableAssets
 
         /// <summary>Stand-in for the game's content catalog: makes an asset loadable by key.</summary>
         public static void RegisterAsset(string key, Object asset) => catalog.assets[key] = asset;
+        /// <summary>Stand-in for content that is not installed: the key is no longer listed.</summary>
+        public static void UnregisterAsset(string key) => catalog.assets.Remove(key);
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
