@@ -316,6 +316,7 @@ namespace GalvoRix.Update1
         {
             var gameObject = new GameObject(spec.InternalName + "_IconDisplay");
             gameObject.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(gameObject);
             var renderer = gameObject.AddComponent<SpriteRenderer>();
             renderer.sprite = icon;
             renderer.sortingOrder = 10;
