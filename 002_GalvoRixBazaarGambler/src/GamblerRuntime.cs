@@ -583,7 +583,7 @@ namespace GalvoRix.BazaarGambler
         /// </summary>
         private static void GenerateEntriesPostfix(RouletteChestController __instance)
         {
-            if (!generatingController || generatingController != __instance) return;
+            if (generatingController != __instance) return;
             try
             {
                 if (TryGetFamily(__instance, out GamblerFamily family) && entriesField.GetValue(__instance) is Array entries && entries.Length > 0)

@@ -59,7 +59,6 @@ namespace RoR2
         public NetworkUser sender;
         public string commandName;
         public CharacterMaster senderMaster => sender ? sender.master : null;
-        public CharacterBody senderBody => senderMaster ? senderMaster.GetBody() : null;
         public int Count => userArgs.Count;
         public string this[int i] => userArgs[i];
     }

@@ -32,7 +32,6 @@ namespace RoR2
         }
         public uint nextUint => (uint)(nextUlong >> 32);
         public float nextNormalizedFloat => (nextUint >> 8) * (1f / 16777216f);
-        public bool nextBool => (nextUlong >> 63) != 0;
         public int RangeInt(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(nextUlong % (ulong)(maxExclusive - minInclusive));
         public float RangeFloat(float min, float max) => min + (max - min) * nextNormalizedFloat;
@@ -46,7 +45,6 @@ namespace RoR2
         public LayerMask mask => 1 << intVal;
         public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
         public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 14 };
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 };
     }
 
     public struct NetworkUserId : IEquatable<NetworkUserId>
@@ -72,7 +70,6 @@ namespace RoR2
         public NetworkConnection connectionToClient;
         public LocalUser localUser;
         public bool isParticipating => master;
-        public bool isLocalPlayer => localUser != null;
 
         private void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }
         private void OnDestroy() => instancesList.Remove(this);
@@ -82,13 +79,11 @@ namespace RoR2
     {
         public NetworkUser currentNetworkUser;
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
-        public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
     }
 
     public static class LocalUserManager
     {
         internal static readonly List<LocalUser> localUsers = new List<LocalUser>();
-        public static ReadOnlyCollection<LocalUser> readOnlyLocalUsersList => localUsers.AsReadOnly();
         public static LocalUser GetFirstLocalUser() => localUsers.FirstOrDefault();
     }
 
@@ -219,7 +214,6 @@ namespace RoR2
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public Vector3 corePosition => transform.position + Vector3.up;
-        public Vector3 footPosition => transform.position;
 
         private void Awake() { instancesList.Add(this); RecalculateStats(); }
         private void Start()

@@ -119,7 +119,6 @@ namespace RoR2
 
         public static void LoadGame()
         {
-            NetworkServer.active = true;
             prefabHolder = new GameObject("Prefabs");
             prefabHolder.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(prefabHolder);

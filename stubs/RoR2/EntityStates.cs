@@ -11,7 +11,6 @@ namespace RoR2
 {
     public class EntityStateMachine : MonoBehaviour
     {
-        public string customName = "Main";
         public string initialStateTypeName;
         public EntityStates.EntityState state { get; private set; }
         private EntityStates.EntityState nextState;
@@ -48,7 +47,6 @@ namespace EntityStates
         public float fixedAge;
         public GameObject gameObject => outer ? outer.gameObject : null;
         public Transform transform => gameObject.transform;
-        public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public virtual void OnEnter() { }
         public virtual void OnExit() { }

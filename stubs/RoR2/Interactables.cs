@@ -67,17 +67,24 @@ namespace RoR2
         public bool IsAffordable(int cost, Interactor activator) =>
             isAffordable == null || isAffordable(this, new IsAffordableContext { cost = cost, activator = activator });
 
-        public PayCostResults PayCost(int cost, Interactor activator, GameObject purchasedObject, Xoroshiro128Plus rng, ItemIndex avoidedItemIndex)
+        public PayCostResults PayCost(int cost, Interactor activator, GameObject purchasedObject, Xoroshiro128Plus rng, ItemIndex avoidedItemIndex) =>
+            Pay(Context(this, cost, activator, purchasedObject, rng, avoidedItemIndex));
+
+        internal PayCostResults Pay(PayCostContext context)
         {
-            CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
-            var context = new PayCostContext
-            {
-                cost = cost, activator = activator, activatorBody = body, activatorMaster = body ? body.master : null,
-                purchasedObject = purchasedObject, rng = rng, avoidedItemIndex = avoidedItemIndex, costTypeDef = this,
-            };
             var results = new PayCostResults();
             payCost?.Invoke(context, results);
             return results;
+        }
+
+        internal static PayCostContext Context(CostTypeDef def, int cost, Interactor activator, GameObject purchasedObject, Xoroshiro128Plus rng, ItemIndex avoidedItemIndex)
+        {
+            CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
+            return new PayCostContext
+            {
+                cost = cost, activator = activator, activatorBody = body, activatorMaster = body ? body.master : null,
+                purchasedObject = purchasedObject, rng = rng, avoidedItemIndex = avoidedItemIndex, costTypeDef = def,
+            };
         }
     }
 
@@ -91,7 +98,6 @@ namespace RoR2
     {
         public static readonly CatalogModHelper<CostTypeDef> modHelper = new CatalogModHelper<CostTypeDef>();
         private static CostTypeDef[] costTypeDefs = new CostTypeDef[0];
-        public static int costTypeCount => costTypeDefs.Length;
         public static CostTypeDef GetCostTypeDef(CostTypeIndex costTypeIndex) =>
             costTypeIndex >= 0 && (int)costTypeIndex < costTypeDefs.Length ? costTypeDefs[(int)costTypeIndex] : null;
 
@@ -173,9 +179,8 @@ namespace RoR2
         {
             if (!NetworkServer.active || !available || !CanBeAffordedByInteractor(activator)) return;
             CostTypeDef def = CostTypeCatalog.GetCostTypeDef(costType);
-            CostTypeDef.PayCostResults results = def != null ? def.PayCost(cost, activator, gameObject, rng, ItemIndex.None) : new CostTypeDef.PayCostResults();
-            CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
-            var context = new CostTypeDef.PayCostContext { cost = cost, activator = activator, activatorBody = body, activatorMaster = body ? body.master : null, purchasedObject = gameObject, rng = rng, costTypeDef = def };
+            CostTypeDef.PayCostContext context = CostTypeDef.Context(def, cost, activator, gameObject, rng, ItemIndex.None);
+            CostTypeDef.PayCostResults results = def != null ? def.Pay(context) : new CostTypeDef.PayCostResults();
             onDetailedPurchaseServer.Invoke(context, results);
             onPurchase.Invoke(activator);
         }
@@ -308,15 +313,6 @@ namespace RoR2
             public bool available;
         }
         public Option[] options = new Option[0];
-
-        /// <summary>Gives the chosen option's item to the body.</summary>
-        public void SubmitChoice(int choiceIndex, CharacterBody body)
-        {
-            if (!NetworkServer.active || choiceIndex < 0 || choiceIndex >= options.Length || !body || !body.inventory) return;
-            PickupDef def = PickupCatalog.GetPickupDef(options[choiceIndex].pickup.pickupIndex);
-            if (def != null) body.inventory.GiveItemPermanent(def.itemIndex, 1);
-            Destroy(gameObject);
-        }
     }
 
     public static class PickupDropletController

@@ -16,7 +16,7 @@ namespace RoR2
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex { get; internal set; } = ItemIndex.None;
-        public string nameToken, pickupToken, descriptionToken, loreToken;
+        public string nameToken, pickupToken, descriptionToken;
         public ItemTier tier = ItemTier.NoTier;
         public ItemTag[] tags = new ItemTag[0];
         public bool canRemove = true;
@@ -48,7 +48,6 @@ namespace RoR2
         public static readonly PickupIndex none = new PickupIndex(-1);
         public readonly int value;
         public PickupIndex(int value) { this.value = value < 0 ? -1 : value; }
-        public bool isValid => value >= 0 && PickupCatalog.GetPickupDef(this) != null;
         public bool Equals(PickupIndex other) => value == other.value;
         public override bool Equals(object obj) => obj is PickupIndex p && Equals(p);
         public override int GetHashCode() => value;
@@ -62,7 +61,6 @@ namespace RoR2
         public static readonly UniquePickup none = new UniquePickup(PickupIndex.none);
         public PickupIndex pickupIndex;
         public UniquePickup(PickupIndex pickupIndex) { this.pickupIndex = pickupIndex; }
-        public bool isValid => pickupIndex.isValid;
         public bool Equals(UniquePickup other) => pickupIndex == other.pickupIndex;
         public override bool Equals(object obj) => obj is UniquePickup p && Equals(p);
         public override int GetHashCode() => pickupIndex.GetHashCode();
@@ -83,7 +81,6 @@ namespace RoR2
     public static class PickupCatalog
     {
         private static PickupDef[] pickupDefs = new PickupDef[0];
-        public static IEnumerable<PickupDef> allPickups => pickupDefs;
         public static PickupDef GetPickupDef(PickupIndex pickupIndex) =>
             pickupIndex.value >= 0 && pickupIndex.value < pickupDefs.Length ? pickupDefs[pickupIndex.value] : null;
         public static PickupIndex FindPickupIndex(ItemIndex itemIndex) =>
@@ -106,13 +103,11 @@ namespace RoR2
         public Color buffColor = Color.white;
         public bool canStack;
         public bool isDebuff;
-        public bool isHidden;
     }
 
     public static class BuffCatalog
     {
         private static BuffDef[] buffDefs = new BuffDef[0];
-        public static int buffCount => buffDefs.Length;
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffDefs.Length ? buffDefs[(int)buffIndex] : null;
         public static BuffIndex FindBuffIndex(string buffName) => buffDefs.FirstOrDefault(b => b.name == buffName)?.buffIndex ?? BuffIndex.None;
         internal static void SetBuffDefs(IList<BuffDef> defs)

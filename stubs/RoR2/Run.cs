@@ -26,7 +26,6 @@ namespace RoR2
             public readonly float t;
             public FixedTimeStamp(float t) { this.t = t; }
             public static FixedTimeStamp now => new FixedTimeStamp(instance ? instance.fixedTime : 0f);
-            public float timeSince => now.t - t;
             public static FixedTimeStamp operator +(FixedTimeStamp a, float b) => new FixedTimeStamp(a.t + b);
             public static bool operator <(FixedTimeStamp a, FixedTimeStamp b) => a.t < b.t;
             public static bool operator >(FixedTimeStamp a, FixedTimeStamp b) => a.t > b.t;

@@ -14,7 +14,6 @@ namespace RoR2.UI
     public class HUD : MonoBehaviour
     {
         public GameObject targetBodyObject;
-        public CharacterMaster targetMaster;
     }
 
     public class ScoreboardController : MonoBehaviour

@@ -12,13 +12,10 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
     public struct AsyncOperationHandle<TObject> : IEnumerator
     {
-        internal AsyncOperationHandle(TObject result, AsyncOperationStatus status) { Result = result; Status = status; IsValidHandle = true; }
-        internal bool IsValidHandle { get; private set; }
+        internal AsyncOperationHandle(TObject result, AsyncOperationStatus status) { Result = result; Status = status; }
         public TObject Result { get; }
         public AsyncOperationStatus Status { get; }
-        public bool IsDone => true;
         public TObject WaitForCompletion() => Result;
-        public bool IsValid() => IsValidHandle;
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() => false;
         void IEnumerator.Reset() { }
@@ -29,7 +26,6 @@ namespace UnityEngine.AddressableAssets.ResourceLocators
 {
     public interface IResourceLocator
     {
-        string LocatorId { get; }
         IEnumerable<object> Keys { get; }
     }
 }
@@ -41,7 +37,6 @@ namespace UnityEngine.AddressableAssets
         private sealed class Locator : IResourceLocator
         {
             internal readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.Ordinal);
-            public string LocatorId => "AddressablesMainContentCatalog";
             public IEnumerable<object> Keys => assets.Keys;
         }
 

@@ -14,7 +14,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
         public static float deltaTime => fixedDeltaTime;
-        public static float unscaledDeltaTime => fixedDeltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
@@ -178,7 +177,6 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static bool isPlaying => true;
         public static bool isQuitting { get; private set; }
         public static event Action quitting;
         public static void Quit()

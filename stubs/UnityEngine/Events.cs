@@ -42,7 +42,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private UnityAction<T0> listeners;
         public void AddListener(UnityAction<T0> call) => listeners += call;
-        public void RemoveListener(UnityAction<T0> call) => listeners -= call;
         public void Invoke(T0 arg0) { InvokePersistent(arg0); listeners?.Invoke(arg0); }
     }
 

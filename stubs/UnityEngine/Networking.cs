@@ -32,7 +32,6 @@ namespace UnityEngine.Networking
     {
         public int connectionId;
         public string address = "localhost";
-        public bool isReady = true;
         public NetworkConnection(int connectionId) { this.connectionId = connectionId; }
     }
 

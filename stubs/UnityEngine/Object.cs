@@ -10,8 +10,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
-
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
     public class Object
@@ -22,7 +20,6 @@ namespace UnityEngine
         private string objectName = string.Empty;
 
         public virtual string name { get => objectName; set => objectName = value ?? string.Empty; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
 
         private static bool IsDead(Object o) => (object)o == null || o.destroyed;
@@ -291,7 +288,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     /// <summary>Unity's messages, found by name on the component's class and its bases.</summary>

@@ -25,7 +25,6 @@ namespace UnityEngine
     {
         [SerializeField] private bool isEnabled = true;
         public bool enabled { get => isEnabled; set => isEnabled = value; }
-        public bool isTrigger;
         public Vector3 center;
         internal abstract bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out float distance);
         internal abstract float DistanceTo(Vector3 point);

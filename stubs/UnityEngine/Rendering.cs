@@ -19,7 +19,6 @@ namespace UnityEngine
         public Material[] sharedMaterials = new Material[0];
         [SerializeField] private MaterialPropertyBlock propertyBlock = new MaterialPropertyBlock();
         public bool enabled { get => isEnabled; set => isEnabled = value; }
-        public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(propertyBlock);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => propertyBlock.CopyFrom(properties);
     }
@@ -48,7 +47,6 @@ namespace UnityEngine
         }
         public bool HasProperty(string propertyName) => properties.ContainsKey(propertyName);
         public void SetColor(string propertyName, Color value) => properties[propertyName] = value;
-        public Color GetColor(string propertyName) => properties.TryGetValue(propertyName, out object v) && v is Color c ? c : default;
         public void SetFloat(string propertyName, float value) => properties[propertyName] = value;
         public float GetFloat(string propertyName) => properties.TryGetValue(propertyName, out object v) && v is float f ? f : 0f;
     }
@@ -71,7 +69,6 @@ namespace UnityEngine
     {
         public bool isPlaying { get; private set; } = true;
         public int particleCount = 10;
-        public void Play() => isPlaying = true;
         public void Clear() => particleCount = 0;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {

@@ -23,7 +23,6 @@ namespace UnityEngine.SceneManagement
         public int handle => id;
         public string name => sceneName ?? string.Empty;
         public bool IsValid() => id != 0;
-        public bool isLoaded => IsValid();
         public GameObject[] GetRootGameObjects()
         {
             Scene self = this;

@@ -171,10 +171,11 @@ namespace GalvoRix.Update1
             foreach (var specification in ScrapRegistryPlan.All())
             {
                 var item = ScriptableObject.CreateInstance<ItemDef>();
+                var token = specification.InternalName.ToUpperInvariant();
                 item.name = specification.InternalName;
-                item.nameToken = specification.InternalName.ToUpperInvariant() + "_NAME";
-                item.pickupToken = specification.InternalName.ToUpperInvariant() + "_PICKUP";
-                item.descriptionToken = specification.InternalName.ToUpperInvariant() + "_DESC";
+                item.nameToken = token + "_NAME";
+                item.pickupToken = token + "_PICKUP";
+                item.descriptionToken = token + "_DESC";
                 LanguageAPI.Add(item.nameToken, DisplayName(specification));
                 LanguageAPI.Add(item.pickupToken, Description(specification));
                 LanguageAPI.Add(item.descriptionToken, Description(specification));
