@@ -1159,9 +1159,9 @@ namespace GalvoRix.BazaarGambler
             };
         }
         /// <summary>
-        /// Server-side payment. It rechecks family, ownership and the visit use, then takes exactly
-        /// the price in items, or nothing when too few are found. It also records the purchase and
-        /// the payer for EjectPrefix, and sends the payer their new price.
+        /// Server-side payment. It rechecks family, ownership, the visit use and another payer's
+        /// spin, then takes exactly the price in items, or nothing when too few are found. It also
+        /// records the purchase and the payer for EjectPrefix, and sends the payer their new price.
         /// </summary>
         private static void PayGamblerCost(GamblerFamily family, CostTypeDef.PayCostContext context, CostTypeDef.PayCostResults results)
         {
@@ -1172,6 +1172,8 @@ namespace GalvoRix.BazaarGambler
             if (placement && !string.IsNullOrEmpty(placement.OwnerKey) && placement.OwnerKey != VisitUserKey(activator)) return;
             string visitKey = visitSerial + ":" + family + ":" + VisitUserKey(activator);
             if (visitUses.Contains(visitKey)) return;
+            // Another living payer still holds this chest's spin, so nothing is charged.
+            if (activeUsers.TryGetValue(controller.GetInstanceID(), out CharacterMaster holder) && holder && holder != activator) return;
             int cost = NextCost(family, activator);
             List<ItemIndex> payment = SelectPayment(activator.inventory, family, cost);
             // A short selection leaves the inventory untouched. With nothing recorded, no

@@ -211,7 +211,7 @@ public class GamblerJobTests
             PurchaseInteraction chest = Chest("Boss");
             Use(a, chest);
             TestGame.Advance(0.5f);
-            Press(b, chest);
+            Use(b, chest);
             Assert.True(Cycling(chest));
             var before = Items(a);
             int drops = Object.FindObjectsOfType<GenericPickupController>().Length;
