@@ -184,13 +184,15 @@ namespace GalvoRix.Compatibility
         }
 
         /// <summary>
-        /// Server-only. Chests are tracked only when their director card is registered in one of
-        /// the name maps.
+        /// Server-only. Chests are tracked only when their card is registered in one of the name
+        /// maps. The card is taken from the object's name first, since a spawn prefix may have
+        /// swapped the drawn director card for its quality card.
         /// </summary>
         private static void TrackSpawn(SceneDirector director, GameObject obj, DirectorCard card)
         {
             if (!NetworkServer.active || obj == null || card == null || card.spawnCard == null) return;
-            if (IsEligibleChestCard(card.spawnCard)) Track(obj, card.spawnCard);
+            var spawnCard = ResolveCardFromObjectName(obj.name) ?? card.spawnCard;
+            if (IsEligibleChestCard(spawnCard)) Track(obj, spawnCard);
         }
 
         /// <summary>

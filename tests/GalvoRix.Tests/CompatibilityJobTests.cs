@@ -111,12 +111,17 @@ public class CompatibilityJobTests
         {
             TestGame.LoadStage("stage1");
             Assert.Equal(7, places.Count);
-            Assert.Contains(TestGame.Since(mark), l => l.Contains("players=2, eligibleBefore=7, perPlayer=3, removed=1"));
-            foreach (NetworkUser user in new[] { TestGame.Player, second })
+            var lines = TestGame.Since(mark);
+            Assert.Contains(lines, l => l.Contains("players=2, eligibleBefore=7, perPlayer=3, removed=1"));
+            // Owner slots follow the users' ID order; chests that Update1 swapped count as quality.
+            var slots = new[] { TestGame.Player, second }.OrderBy(u => u.id.ToString(), StringComparer.Ordinal).ToList();
+            for (int slot = 1; slot <= slots.Count; slot++)
             {
-                var owned = Object.FindObjectsOfType<ParallelOwner>().Where(o => o.HasOwner && o.OwnerId == user.id).ToList();
+                var owned = Object.FindObjectsOfType<ParallelOwner>().Where(o => o.HasOwner && o.OwnerId == slots[slot - 1].id).ToList();
                 Assert.Equal(3, owned.Count);
-                Assert.Contains(owned, o => o.name.StartsWith("QualityChest1", StringComparison.Ordinal));
+                int quality = owned.Count(o => o.name.StartsWith("QualityChest1", StringComparison.Ordinal));
+                Assert.True(quality >= 1);
+                Assert.Contains(lines, l => l.Contains($"ownerSlot={slot}, eligibleChests=3, ") && l.EndsWith($"qualityAfter={quality}"));
                 Assert.All(owned, o => Assert.Contains(o.transform.position, places));
             }
         }
