@@ -28,6 +28,7 @@ namespace BazaarIsMyHaven
                 terminal.gameObject.AddComponent<InstancedPurchase>();
             GameObject altar = DonationAltar.Create("DonateAltarYellow", "YELLOW_DONATION_NAME", CostTypeIndex.Money, 3, new Vector3(-110f, -26f, 8f));
             Language.currentLanguage.SetStringByToken("YELLOW_DONATION_NAME", "Yellow Donation");
+            Language.currentLanguage.SetStringByToken("DONATE_CONTEXT", "Donate");
             altar.GetComponent<PurchaseInteraction>().onPurchase.AddPersistentListener(altar.GetComponent<DonationAltar>(), nameof(DonationAltar.Donate));
         }
     }
@@ -179,7 +180,21 @@ namespace OlligameDonations
             harmony.Patch(AccessTools.Method(typeof(BazaarDonate), nameof(BazaarDonate.GiveReward)), prefix: new HarmonyMethod(typeof(VoidDonation), nameof(GradeReward)));
             harmony.Patch(AccessTools.Method(typeof(BazaarDonate), nameof(BazaarDonate.PurchaseInteraction_OnInteractionBegin)),
                 prefix: new HarmonyMethod(typeof(VoidDonation), nameof(CheckLedger)), postfix: new HarmonyMethod(typeof(VoidDonation), nameof(RecordDonation)));
+            harmony.Patch(AccessTools.Method(typeof(PurchaseInteraction), nameof(PurchaseInteraction.OnInteractionBegin)),
+                prefix: new HarmonyMethod(typeof(VoidDonation), nameof(ChargeLedgerPrice)), postfix: new HarmonyMethod(typeof(VoidDonation), nameof(RestoreCost)));
         }
+
+        /// <summary>A yellow donation the ledger refuses is not charged; an accepted one costs the donor's ledger price.</summary>
+        private static bool ChargeLedgerPrice(PurchaseInteraction __instance, Interactor activator, out int __state)
+        {
+            __state = __instance.cost;
+            if (__instance.name != "DonateAltarYellow") return true;
+            if (!CheckLedger(__instance, activator)) return false;
+            __instance.cost = instance.yellowPricing.ledger.Price(Key(activator.GetComponent<CharacterBody>().master.playerCharacterMasterController), 3);
+            return true;
+        }
+
+        private static void RestoreCost(PurchaseInteraction __instance, int __state) => __instance.cost = __state;
 
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
@@ -197,8 +212,9 @@ namespace OlligameDonations
             return self.name != "DonateAltarYellow" || body && body.master && instance.yellowPricing.CanGetReward(body.master.playerCharacterMasterController);
         }
 
-        private static void RecordDonation(PurchaseInteraction self, Interactor activator)
+        private static void RecordDonation(PurchaseInteraction self, Interactor activator, bool __runOriginal)
         {
+            if (!__runOriginal) return;
             CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
             string key = body && body.master ? Key(body.master.playerCharacterMasterController) : null;
             if (self.name == "DonateAltarYellow" && key != null) instance.yellowPricing.ledger.Record(key);

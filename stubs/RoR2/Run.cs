@@ -125,6 +125,8 @@ namespace RoR2
         public bool isExclusivelyElite;
         public ScriptableObject eliteDef;
         public bool IsAvailable() => spawnCard && Run.instance && Run.instance.stageClearCount >= minimumStageCompletions;
+        /// <summary>A stage's own copy, as the engine copies serialized classes on Instantiate.</summary>
+        internal DirectorCard Copy() => (DirectorCard)MemberwiseClone();
     }
 
     public class DirectorCardCategorySelection : ScriptableObject
@@ -182,7 +184,7 @@ namespace RoR2
             if (selection)
             {
                 selection.categories = selection.categories.Select(c => new DirectorCardCategorySelection.Category
-                    { name = c.name, selectionWeight = c.selectionWeight, cards = c.cards.ToArray() }).ToArray();
+                    { name = c.name, selectionWeight = c.selectionWeight, cards = c.cards.Select(card => card.Copy()).ToArray() }).ToArray();
                 onGenerateInteractableCardSelection?.Invoke(this, selection);
                 var cards = selection.categories.SelectMany(c => c.cards).Where(c => c.IsAvailable() && c.selectionWeight > 0).ToList();
                 int credit = interactableCredit;

@@ -173,6 +173,7 @@ public class UpdateJobTests
             Assert.NotEqual(QualityTier.None, QualityCatalog.GetQualityTier(shownItem));
             purchase.OnInteractionBegin(Interactor);
             Assert.Equal(new Dictionary<ItemIndex, int> { { shownItem, 1 } }, Diff(snap));
+            Assert.Equal(money - 3, TestGame.Player.master.money);
             Assert.EndsWith("($5)", purchase.GetContextString(Interactor));
             var hologram = new GameObject("Hologram", typeof(CostHologramContent));
             purchase.UpdateHologramContent(hologram, TestGame.Body.transform);
@@ -183,6 +184,7 @@ public class UpdateJobTests
             var before = Snap();
             purchase.OnInteractionBegin(Interactor);
             Assert.Equal(3, Assert.Single(Diff(before)).Value);
+            Assert.Equal(money - 8, TestGame.Player.master.money);
         }
         finally
         {
