@@ -179,7 +179,7 @@ namespace OlligameDonations
             var harmony = new Harmony("com.olligame.donations");
             harmony.Patch(AccessTools.Method(typeof(BazaarDonate), nameof(BazaarDonate.GiveReward)), prefix: new HarmonyMethod(typeof(VoidDonation), nameof(GradeReward)));
             harmony.Patch(AccessTools.Method(typeof(BazaarDonate), nameof(BazaarDonate.PurchaseInteraction_OnInteractionBegin)),
-                prefix: new HarmonyMethod(typeof(VoidDonation), nameof(CheckLedger)), postfix: new HarmonyMethod(typeof(VoidDonation), nameof(RecordDonation)));
+                postfix: new HarmonyMethod(typeof(VoidDonation), nameof(RecordDonation)));
             harmony.Patch(AccessTools.Method(typeof(PurchaseInteraction), nameof(PurchaseInteraction.OnInteractionBegin)),
                 prefix: new HarmonyMethod(typeof(VoidDonation), nameof(ChargeLedgerPrice)), postfix: new HarmonyMethod(typeof(VoidDonation), nameof(RestoreCost)));
         }
@@ -212,9 +212,8 @@ namespace OlligameDonations
             return self.name != "DonateAltarYellow" || body && body.master && instance.yellowPricing.CanGetReward(body.master.playerCharacterMasterController);
         }
 
-        private static void RecordDonation(PurchaseInteraction self, Interactor activator, bool __runOriginal)
+        private static void RecordDonation(PurchaseInteraction self, Interactor activator)
         {
-            if (!__runOriginal) return;
             CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
             string key = body && body.master ? Key(body.master.playerCharacterMasterController) : null;
             if (self.name == "DonateAltarYellow" && key != null) instance.yellowPricing.ledger.Record(key);
