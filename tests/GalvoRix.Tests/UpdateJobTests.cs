@@ -123,7 +123,18 @@ public class UpdateJobTests
     public void U4_VoidDonationAltarSkipsPreviewAndLosesEffects()
     {
         int mark = TestGame.Mark();
-        TestGame.LoadStage("bazaar");
+        TMP_Text chestText = null;
+        Action<SceneDirector> voidChest = _ =>
+        {
+            var chest = new GameObject("VoidChest", typeof(PurchaseInteraction));
+            chest.GetComponent<PurchaseInteraction>().displayNameToken = "VOID_CHEST_NAME";
+            chestText = new GameObject("Label", typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+            chestText.transform.SetParent(chest.transform, false);
+        };
+        SceneDirector.onPrePopulateSceneServer += voidChest;
+        try { TestGame.LoadStage("bazaar"); }
+        finally { SceneDirector.onPrePopulateSceneServer -= voidChest; }
+        Assert.NotEqual(new Color(1f, 0.22f, 0.72f, 1f), chestText.color);
         GameObject voidAltar = Altar("VoidDonateAltar"), yellow = Altar("DonateAltarYellow");
         Assert.Single(TestGame.Since(mark), l => l.Contains("VOID_ALTAR_OPTIMIZED"));
         Assert.Equal(new Color(1f, 0.22f, 0.72f, 1f), voidAltar.GetComponentInChildren<TMP_Text>(true).color);
@@ -318,8 +329,8 @@ public class UpdateJobTests
     {
         TestGame.LoadStage("bazaar");
         Language.currentLanguage.SetStringByToken("TEST_ALTAR_B_NAME", "Small Void Donation");
-        GameObject byToken = Purchasable("AltarA", "test_void_altar"), byText = Purchasable("AltarB", "TEST_ALTAR_B_NAME"),
-            plain = Purchasable("AltarC", "SHOPTERMINAL_NAME"), asleep = Purchasable("AltarD", "TEST_VOID_ALTAR");
+        GameObject byToken = Purchasable("AltarA", "test_void_donation_altar"), byText = Purchasable("AltarB", "TEST_ALTAR_B_NAME"),
+            plain = Purchasable("AltarC", "SHOPTERMINAL_NAME"), asleep = Purchasable("AltarD", "TEST_VOID_DONATION_ALTAR");
         Assert.Equal(new[] { 0, 0, 1 }, Preview(byToken, byText, plain));
         foreach (GameObject altar in new[] { byToken, plain, asleep }) new GameObject("Lamp", typeof(Light)).transform.SetParent(altar.transform, false);
         byToken.transform.GetChild(0).gameObject.SetActive(false);

@@ -109,8 +109,9 @@ namespace GalvoRix.Update1 {
         }
 
         /// <summary>
-        /// Matches when the raw token contains VOID in any case, or when its localized text
-        /// contains "Void Donation". A null purchase or an empty token never matches.
+        /// Matches when the raw token contains VOID_DONATION in any case, or when its localized
+        /// text contains "Void Donation", so other void-themed purchasables stay untouched. A null
+        /// purchase or an empty token never matches.
         /// </summary>
         private static bool IsVoidDonationAltar(
                 PurchaseInteraction purchase) {
@@ -120,7 +121,7 @@ namespace GalvoRix.Update1 {
             }
             string resolvedName = Language.GetString(
                 purchase.displayNameToken);
-            return purchase.displayNameToken.IndexOf("VOID",
+            return purchase.displayNameToken.IndexOf("VOID_DONATION",
                        StringComparison.OrdinalIgnoreCase) >= 0 ||
                 resolvedName.IndexOf("Void Donation",
                     StringComparison.OrdinalIgnoreCase) >= 0;
