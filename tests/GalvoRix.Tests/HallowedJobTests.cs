@@ -124,7 +124,7 @@ public class HallowedJobTests
     }
 
     [Fact]
-    public void H3_AirborneBodyGainsVesselAndBuffStatsUntilItLands() => InGame(() =>
+    public void H3_AirborneBodyGainsVesselStatsUntilItLandsAndBuffSpeedsHoldOnTheGround() => InGame(() =>
     {
         CharacterBody body = TestGame.Body;
         Give(Q("RechargeableJump", R));
@@ -132,7 +132,7 @@ public class HallowedJobTests
         for (int i = 0; i < 4; i++) body.AddTimedBuff(Buff("VPP_BLOOD_FRENZY"), 5f);
         body.AddTimedBuff(Buff("VPP_TERROR_FIELD_2"), 5f);
         body.AddTimedBuff(Buff("VPP_FUNGAL_ERUPTION_3"), 5f);
-        Assert.Equal((1f, 1f, 7f), (body.crit, body.attackSpeed, body.moveSpeed));
+        Assert.Equal((1f, 1f, 7f * 1.35f / 1.4f), (body.crit, body.attackSpeed, body.moveSpeed));
         body.characterMotor.isGrounded = false;
         TestGame.Advance(0.02f);
         Assert.Equal(6f, body.crit, 3);
@@ -140,7 +140,7 @@ public class HallowedJobTests
         Assert.Equal(7f * 1.35f / 1.4f, body.moveSpeed, 3);
         body.characterMotor.isGrounded = true;
         TestGame.Advance(0.02f);
-        Assert.Equal((1f, 1f, 7f), (body.crit, body.attackSpeed, body.moveSpeed));
+        Assert.Equal((1f, 1f, 7f * 1.35f / 1.4f), (body.crit, body.attackSpeed, body.moveSpeed));
     });
 
     [Fact]

@@ -162,18 +162,12 @@ internal static class Effects
     }
 
     /// <summary>
-    /// Returns before any bonus while grounded, so the frenzy, terror and eruption terms below also
-    /// apply only while the body is airborne.
+    /// The terror slow and eruption speed apply on the ground too; the vessel and frenzy bonuses
+    /// below the grounded return apply only while the body is airborne.
     /// </summary>
     internal static void OnStats(CharacterBody body, RecalculateStatsAPI.StatHookEventArgs args)
     {
         if (body == null || body.inventory == null || body.characterMotor == null) return;
-        if (body.characterMotor.isGrounded) return;
-        args.critAdd += Bonus(body.inventory, "Earthbound Vessel", 3f, 5f, 8f, 12f);
-        args.attackSpeedMultAdd += Bonus(body.inventory, "Earthbound Vessel", .05f, .08f, .12f, .18f);
-        var frenzy = bloodFrenzyBuff ? body.GetBuffCount(bloodFrenzyBuff) : 0;
-        if (frenzy > 0)
-            args.attackSpeedMultAdd += Bonus(body.inventory, "Sanguine Chalice", .06f, .1f, .15f, .22f) * Mathf.Min(3, frenzy);
         // A body carrying terror buffs of several grades adds each one; grade 2 terror adds .4 to
         // the speed reduction, and grade 3 eruption adds .35 to move speed.
         for (var grade = 0; grade < 4; grade++)
@@ -183,6 +177,12 @@ internal static class Effects
             if (eruptionBuffs[grade] && body.HasBuff(eruptionBuffs[grade]))
                 args.moveSpeedMultAdd += new[] { .15f, .2f, .25f, .35f }[grade];
         }
+        if (body.characterMotor.isGrounded) return;
+        args.critAdd += Bonus(body.inventory, "Earthbound Vessel", 3f, 5f, 8f, 12f);
+        args.attackSpeedMultAdd += Bonus(body.inventory, "Earthbound Vessel", .05f, .08f, .12f, .18f);
+        var frenzy = bloodFrenzyBuff ? body.GetBuffCount(bloodFrenzyBuff) : 0;
+        if (frenzy > 0)
+            args.attackSpeedMultAdd += Bonus(body.inventory, "Sanguine Chalice", .06f, .1f, .15f, .22f) * Mathf.Min(3, frenzy);
     }
 
     /// <summary>
