@@ -56,9 +56,10 @@ internal static class Performance
 		harmony.Patch(AccessTools.Method(typeof(EffectManager), "SpawnEffect", new[] { typeof(GameObject), typeof(EffectData), typeof(bool) }), prefix: new HarmonyMethod(typeof(Performance), nameof(LimitCrystalDeathVfx)));
 	}
 
-	private static bool LimitCrystalDeathVfx(GameObject effectPrefab, ref EffectData effectData)
+	private static bool LimitCrystalDeathVfx(GameObject effectPrefab, ref EffectData effectData, bool __2)
 	{
-		if (!effectPrefab || effectPrefab.name != "SharedSufferingOrbDeathEffect" || effectData == null)
+		// A transmitted effect (__2) goes to every client, so only a local spawn is limited here.
+		if (__2 || !effectPrefab || effectPrefab.name != "SharedSufferingOrbDeathEffect" || effectData == null)
 			return true;
 		// The window restarts after one second, or when the clock reads earlier than the window
 		// start.

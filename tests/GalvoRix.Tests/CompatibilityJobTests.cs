@@ -204,13 +204,13 @@ public class CompatibilityJobTests
 
             int before = Effects().Count;
             var data = new EffectData { scale = 35f };
-            for (int i = 0; i < 12; i++) EffectManager.SpawnEffect(death, data, true);
+            for (int i = 0; i < 12; i++) EffectManager.SpawnEffect(death, data, false);
             var effects = Effects().Skip(before).ToList();
             Assert.Equal(8, effects.Count);
             Assert.All(effects, e => Assert.Equal(20f, e.transform.localScale.x));
             Assert.Equal(35f, data.scale);
             TestGame.Advance(1.02f);
-            EffectManager.SpawnEffect(death, data, true);
+            EffectManager.SpawnEffect(death, data, false);
             Assert.Equal(before + 9, Effects().Count);
         }
         finally
