@@ -135,6 +135,7 @@ public class UpdateJobTests
         try { TestGame.LoadStage("bazaar"); }
         finally { SceneDirector.onPrePopulateSceneServer -= voidChest; }
         Assert.NotEqual(new Color(1f, 0.22f, 0.72f, 1f), chestText.color);
+        Object.Destroy(chestText.transform.parent.gameObject);
         GameObject voidAltar = Altar("VoidDonateAltar"), yellow = Altar("DonateAltarYellow");
         Assert.Single(TestGame.Since(mark), l => l.Contains("VOID_ALTAR_OPTIMIZED"));
         Assert.Equal(new Color(1f, 0.22f, 0.72f, 1f), voidAltar.GetComponentInChildren<TMP_Text>(true).color);
