@@ -121,11 +121,11 @@ public static class RewardPortalPlacement
         // The anchor moves retreat units along forward, and the two candidates sit offset units
         // either side of it along right. With the defaults the anchor is portal + 2·forward and
         // the points are ±3.5·right from it.
-        var king = portalPosition + (horizontalForward * retreat);
+        var anchor = portalPosition + (horizontalForward * retreat);
         return new[]
         {
-            king + (horizontalRight * -offset),
-            king + (horizontalRight * offset)
+            anchor + (horizontalRight * -offset),
+            anchor + (horizontalRight * offset)
         };
     }
 }
