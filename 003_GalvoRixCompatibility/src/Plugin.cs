@@ -285,7 +285,7 @@ namespace GalvoRix.Compatibility
             var scrap = new HashSet<ItemDef>(registered.Values);
             foreach (ItemDef item in ItemCatalog.allItemDefs)
             {
-                string itemName = ((UnityEngine.Object)item).name;
+                string itemName = item.name;
                 if (!scrap.Contains(item) && !Policies.ProtectedScrapName(itemName)) continue;
                 excluded.Add(item.itemIndex);
                 // Every grade's variant in the item's quality group is excluded too, so upgraded
