@@ -216,56 +216,56 @@ namespace VanillaPPHallowedQuality
             foreach (KeyValuePair<string, string[]> entry in bonusDescriptions)
             {
                 if (!Groups.TryGetValue(entry.Key, out ItemQualities.ItemQualityGroup group) || group == null) continue;
-                ItemDef t = ItemCatalog.GetItemDef(group.BaseItemIndex);
+                ItemDef baseItem = ItemCatalog.GetItemDef(group.BaseItemIndex);
                 // Only the hallowed item bases and variants are marked removable here; the hex
                 // loop below leaves canRemove unchanged.
-                if (t) t.canRemove = true;
-                string tokenDescription = t ? Language.GetString(t.descriptionToken) : string.Empty;
-                string tokenPickup = t ? Language.GetString(t.pickupToken) : string.Empty;
+                if (baseItem) baseItem.canRemove = true;
+                string tokenDescription = baseItem ? Language.GetString(baseItem.descriptionToken) : string.Empty;
+                string tokenPickup = baseItem ? Language.GetString(baseItem.pickupToken) : string.Empty;
                 // If the catalog has no base def, the display key is used as the name and the base
                 // description and pickup stay empty.
-                string baseName = t ? Language.GetString(t.nameToken) : entry.Key;
+                string baseName = baseItem ? Language.GetString(baseItem.nameToken) : entry.Key;
                 for (int q = 0; q < tiers.Length; q++)
                 {
-                    ItemDef x = ItemCatalog.GetItemDef(group.GetItemIndex(tiers[q]));
-                    if (!x) continue;
-                    x.canRemove = true;
+                    ItemDef variant = ItemCatalog.GetItemDef(group.GetItemIndex(tiers[q]));
+                    if (!variant) continue;
+                    variant.canRemove = true;
                     // A blank base description adds no leading blank lines, so the variant text
                     // then starts directly with the grade sprite.
                     string baseDescription = string.IsNullOrWhiteSpace(tokenDescription) ? string.Empty : tokenDescription + "\n\n";
                     string basePickup = string.IsNullOrWhiteSpace(tokenPickup) ? string.Empty : tokenPickup + "\n";
                     string grade = "<sprite name=\"Quality" + tiers[q] + "\">";
-                    LanguageAPI.Add(x.nameToken, baseName + " " + grade);
+                    LanguageAPI.Add(variant.nameToken, baseName + " " + grade);
                     // Example: Corpse Lily at Rare has q = 1, so the description ends with the
                     // Rare sprite and "Quality bonus: Blighted enemies explode on death for 90%
                     // base damage."
-                    LanguageAPI.Add(x.descriptionToken, baseDescription + grade + " <style=cIsUtility>Quality bonus: " + entry.Value[q] + "</style>");
+                    LanguageAPI.Add(variant.descriptionToken, baseDescription + grade + " <style=cIsUtility>Quality bonus: " + entry.Value[q] + "</style>");
                     // Pickup text uses a general Quality sprite, while the name and description
                     // use the sprite for the specific grade.
-                    LanguageAPI.Add(x.pickupToken, basePickup + "<sprite name=\"Quality\"> " + entry.Value[q]);
+                    LanguageAPI.Add(variant.pickupToken, basePickup + "<sprite name=\"Quality\"> " + entry.Value[q]);
                 }
             }
             string[] hexNames = new[]{"Uncommon","Rare","Epic","Legendary"};
             foreach (string key in hexKeys)
             {
                 if (!Groups.TryGetValue(key, out ItemQualities.ItemQualityGroup group) || group == null) continue;
-                ItemDef t = ItemCatalog.GetItemDef(group.BaseItemIndex);
-                string tokenDescription = t ? Language.GetString(t.descriptionToken) : string.Empty;
-                string tokenPickup = t ? Language.GetString(t.pickupToken) : string.Empty;
-                string baseName = t ? Language.GetString(t.nameToken) : key;
+                ItemDef baseItem = ItemCatalog.GetItemDef(group.BaseItemIndex);
+                string tokenDescription = baseItem ? Language.GetString(baseItem.descriptionToken) : string.Empty;
+                string tokenPickup = baseItem ? Language.GetString(baseItem.pickupToken) : string.Empty;
+                string baseName = baseItem ? Language.GetString(baseItem.nameToken) : key;
                 for (int q = 0; q < tiers.Length; q++)
                 {
-                    ItemDef x = ItemCatalog.GetItemDef(group.GetItemIndex(tiers[q]));
-                    if (!x) continue;
+                    ItemDef variant = ItemCatalog.GetItemDef(group.GetItemIndex(tiers[q]));
+                    if (!variant) continue;
                     // Every hex shares the same bonus sentence; only the grade name from
                     // hexNames[q] changes, and hexNames follows the same order as tiers.
                     string bonus = "If this is among five Hexes consumed by a regular post-Teleporter Hallowed Shrine, one existing Hallowed reward option is guaranteed to become " + hexNames[q] + " Quality. The highest consumed Quality grade is used.";
                     string baseDescription = string.IsNullOrWhiteSpace(tokenDescription) ? string.Empty : tokenDescription + "\n\n";
                     string basePickup = string.IsNullOrWhiteSpace(tokenPickup) ? string.Empty : tokenPickup + "\n";
                     string grade = "<sprite name=\"Quality" + tiers[q] + "\">";
-                    LanguageAPI.Add(x.nameToken, baseName + " " + grade);
-                    LanguageAPI.Add(x.descriptionToken, baseDescription + grade + " <style=cIsUtility>Quality bonus: " + bonus + "</style>");
-                    LanguageAPI.Add(x.pickupToken, basePickup + "<sprite name=\"Quality\"> " + bonus);
+                    LanguageAPI.Add(variant.nameToken, baseName + " " + grade);
+                    LanguageAPI.Add(variant.descriptionToken, baseDescription + grade + " <style=cIsUtility>Quality bonus: " + bonus + "</style>");
+                    LanguageAPI.Add(variant.pickupToken, basePickup + "<sprite name=\"Quality\"> " + bonus);
                 }
             }
             GalvoRix.Update1.ScrapRuntimeRegistry.ApplyCatalogMetadata();
