@@ -17,7 +17,7 @@ using BepInEx.Logging;
 using HarmonyLib;
 using RoR2;
 using UnityEngine;
-using UnityNetworking = UnityEngine.Networking.NetworkServer;
+using UnityEngine.Networking;
 using GalvoRix.Patches;
 
 namespace GalvoRix.Update1 {
@@ -137,7 +137,7 @@ namespace GalvoRix.Update1 {
         /// string ids of the users participating at run start.
         /// </summary>
         private static void BeginRun(Run run) {
-            if (!UnityNetworking.active) {
+            if (!NetworkServer.active) {
                 return;
             }
             // The run seed is cast to int, so only its low 32 bits seed the core.
@@ -162,7 +162,7 @@ namespace GalvoRix.Update1 {
         private static void BeforeSpawn(DirectorSpawnRequest __0, out SpawnState __state) {
             __state = null;
             var request = __0;
-            if (!UnityNetworking.active || !contentReady || !ParallelEnabled() || request?.spawnCard == null) {
+            if (!NetworkServer.active || !contentReady || !ParallelEnabled() || request?.spawnCard == null) {
                 return;
             }
             var name = request.spawnCard.name ?? string.Empty;
@@ -205,7 +205,7 @@ namespace GalvoRix.Update1 {
             if (owner == null || target == null) {
                 log.LogError("A Quality chest spawned without a usable Parallel owner; destroying it to prevent a shared multiplayer exploit.");
                 if (__result) {
-                    UnityNetworking.Destroy(__result);
+                    NetworkServer.Destroy(__result);
                 }
                 return;
             }
@@ -233,7 +233,7 @@ namespace GalvoRix.Update1 {
         /// </summary>
         private static void BeforePickup(GenericPickupController __instance, CharacterBody body, out PickupState __state) {
             __state = null;
-            if (!UnityNetworking.active || !contentReady || __instance == null || body == null) {
+            if (!NetworkServer.active || !contentReady || __instance == null || body == null) {
                 return;
             }
             var index = __instance.pickup.pickupIndex;
