@@ -366,9 +366,9 @@ namespace GalvoRix.Update1 {
             var createDroplet = AccessTools.Method(typeof(RoR2.PickupDropletController),
                 nameof(RoR2.PickupDropletController.CreatePickupDroplet),
                 new[] { typeof(RoR2.GenericPickupController.CreatePickupInfo), typeof(UnityEngine.Vector3), typeof(UnityEngine.Vector3) });
-            var pickingType = AccessTools.TypeByName("EntityStates.HallowedCauldron.DrainingItems");
-            var takeItem = AccessTools.Method(pickingType, "TakeItemServer");
-            var createPotential = AccessTools.Method(pickingType, "CreatePotentialServer");
+            var drainingType = AccessTools.TypeByName("EntityStates.HallowedCauldron.DrainingItems");
+            var takeItem = AccessTools.Method(drainingType, "TakeItemServer");
+            var createPotential = AccessTools.Method(drainingType, "CreatePotentialServer");
             rollQuality = AccessTools.Method(AccessTools.TypeByName(
                 "ItemQualities.DropTableQualityHandler"), "rollQuality");
             if (spawnHexes == null || createDroplet == null || rollQuality == null || takeItem == null || createPotential == null) {
@@ -531,9 +531,9 @@ namespace GalvoRix.Update1 {
             var total = 0;
             foreach (var pair in groupsByBase) {
                 total += inventory.GetItemCountPermanent(pair.Key);
-                foreach (var item in new[] { pair.Value }) {
+                foreach (var group in new[] { pair.Value }) {
                     for (var grade = 0; grade < 4; grade++) {
-                        var quality = item.GetItemIndex(ToTier(grade));
+                        var quality = group.GetItemIndex(ToTier(grade));
                         if (quality != RoR2.ItemIndex.None) total += inventory.GetItemCountEffective(quality);
                     }
                 }
@@ -607,19 +607,19 @@ namespace GalvoRix.Update1 {
                 // is.
                 var extraSpent = Math.Min(Math.Max(0, originalBase + qualityTotal - currentTotal),
                     qualityTotal);
-                var spentBase = 0;
+                var returnedTotal = 0;
                 foreach (var payment in payments) {
                     var spend = Math.Min(extraSpent, payment.Value);
                     extraSpent -= spend;
                     var returned = payment.Value - spend;
-                    if (returned > 0) { inventory.GiveItemPermanent(payment.Key, returned); spentBase += returned; }
+                    if (returned > 0) { inventory.GiveItemPermanent(payment.Key, returned); returnedTotal += returned; }
                     if (spend > 0 && qualityHexGrades.TryGetValue(payment.Key, out var paymentGrade) &&
                         paymentGrade > grade) {
                         grade = paymentGrade;
                     }
                 }
-                if (spentBase > 0) {
-                    inventory.RemoveItemPermanent(baseItem, spentBase);
+                if (returnedTotal > 0) {
+                    inventory.RemoveItemPermanent(baseItem, returnedTotal);
                 }
             }
             // A grade is stored only when some quality Hex was charged or an earlier grade was
