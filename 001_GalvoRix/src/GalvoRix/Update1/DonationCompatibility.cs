@@ -402,8 +402,8 @@ namespace GalvoRix.Update1
             if (!inventory) return true;
             // This is the count of payable custom Void Scrap; with none, the original payment runs
             // unchanged.
-            int grades = ScrapRuntimeRegistry.CountPayable(inventory, ScrapPool.Void);
-            if (grades <= 0) return true;
+            int scrapCount = ScrapRuntimeRegistry.CountPayable(inventory, ScrapPool.Void);
+            if (scrapCount <= 0) return true;
 
             var voidCandidates = new List<ItemIndex>();
             foreach (var def in ItemCatalog.allItemDefs)
@@ -422,7 +422,7 @@ namespace GalvoRix.Update1
             // Affordability is checked before anything is removed, so a payment never stops
             // halfway. Example: a cost of 3 with 1 scrap and 1 Void item leaves payment to the
             // original.
-            if (grades + voidCandidates.Count < cost) return true;
+            if (scrapCount + voidCandidates.Count < cost) return true;
 
             var result = new CostTypeDef.PayCostResults();
             int required = cost;
