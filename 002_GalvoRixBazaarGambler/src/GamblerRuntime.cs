@@ -495,9 +495,9 @@ namespace GalvoRix.BazaarGambler
             Vector3 rowDirection = Quaternion.Euler(0f, BazaarGamblerPlugin.RowYaw.Value, 0f) * Vector3.right;
             Vector3 inward = Vector3.forward;
             // Counts distinct client connections that have a master. With none, nothing spawns.
-            int connectedPlayers = System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(NetworkUser.readOnlyInstancesList
+            int connectedPlayers = NetworkUser.readOnlyInstancesList
                 .Where(user => user && user.master && user.connectionToClient != null)
-                .Select(user => user.connectionToClient.connectionId)));
+                .Select(user => user.connectionToClient.connectionId).Distinct().Count();
             if (connectedPlayers == 0) { log.LogError("No connected player masters were available for Gambler spawning."); yield break; }
 
             Vector3[] positions = new Vector3[3];
