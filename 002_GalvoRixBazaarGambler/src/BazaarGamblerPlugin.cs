@@ -205,7 +205,7 @@ namespace GalvoRix.BazaarGambler
             // reader, at 8 bytes per entry: for example, a claimed count of 1000 with 40 bytes
             // remaining reads only 5 entries.
             int count = System.Math.Max(0, reader.ReadInt32());
-            long available = System.Math.Max(0L, (reader.Length - (long)reader.Position) / (sizeof(int) + sizeof(float)));
+            long available = System.Math.Max(0L, (reader.Length - reader.Position) / (sizeof(int) + sizeof(float)));
             count = (int)System.Math.Min(count, available);
             pickups = new int[count];
             endTimes = new float[count];
