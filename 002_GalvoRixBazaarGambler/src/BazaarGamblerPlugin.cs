@@ -86,7 +86,6 @@ namespace GalvoRix.BazaarGambler
             harmony = new Harmony(Guid);
             GamblerRuntime.Install(this, harmony, Logger);
             Logger.LogInfo("Bazaar Gambler runtime installed. Existing 0.2.3 files and profiles were not modified.");
-            return;
         }
 
         private void OnDestroy()
@@ -95,7 +94,6 @@ namespace GalvoRix.BazaarGambler
             // the case where Awake never created the Harmony instance.
             GamblerRuntime.Uninstall();
             harmony?.UnpatchSelf();
-            return;
         }
     }
 
@@ -115,7 +113,6 @@ namespace GalvoRix.BazaarGambler
         /// </summary>
         public GamblerCostSyncMessage()
         {
-            return;
         }
 
         internal GamblerCostSyncMessage(GamblerFamily family, int nextCost, bool usedThisVisit)
@@ -123,7 +120,6 @@ namespace GalvoRix.BazaarGambler
             this.family = (int)family;
             this.nextCost = nextCost;
             this.usedThisVisit = usedThisVisit;
-            return;
         }
 
         /// <summary>
@@ -135,7 +131,6 @@ namespace GalvoRix.BazaarGambler
             writer.Write(family);
             writer.Write(nextCost);
             writer.Write(usedThisVisit);
-            return;
         }
 
         public void Deserialize(NetworkReader reader)
@@ -143,7 +138,6 @@ namespace GalvoRix.BazaarGambler
             family = reader.ReadInt32();
             nextCost = reader.ReadInt32();
             usedThisVisit = reader.ReadBoolean();
-            return;
         }
 
         /// <summary>
@@ -153,7 +147,6 @@ namespace GalvoRix.BazaarGambler
         public void OnReceived()
         {
             GamblerRuntime.ReceiveCostSync(family, nextCost, usedThisVisit);
-            return;
         }
     }
 
@@ -170,7 +163,6 @@ namespace GalvoRix.BazaarGambler
 
         public GamblerRollSyncMessage()
         {
-            return;
         }
 
         internal GamblerRollSyncMessage(uint netId, GamblerFamily family, int[] pickups, float[] endTimes)
@@ -179,7 +171,6 @@ namespace GalvoRix.BazaarGambler
             this.family = (int)family;
             this.pickups = pickups;
             this.endTimes = endTimes;
-            return;
         }
 
         public void Serialize(NetworkWriter writer)
@@ -246,7 +237,6 @@ namespace GalvoRix.BazaarGambler
             initiallyVisibleRenderers.AddRange(GetComponentsInChildren<Renderer>(true).Where(renderer => renderer && renderer.enabled && renderer.gameObject.activeSelf));
             initiallyEnabledColliders.Clear();
             initiallyEnabledColliders.AddRange(GetComponentsInChildren<Collider>(true).Where(collider => collider && collider.enabled && collider.gameObject.activeSelf));
-            return;
         }
 
         /// <summary>
@@ -271,7 +261,6 @@ namespace GalvoRix.BazaarGambler
                     collider.enabled = true;
                 }
             }
-            return;
         }
 
         private void LateUpdate()
@@ -296,7 +285,6 @@ namespace GalvoRix.BazaarGambler
             // Colliders are not forced on here. The recorded list is handed to GamblerRuntime,
             // which decides how they are kept.
             GamblerRuntime.MaintainSharedInteraction(this, initiallyEnabledColliders);
-            return;
         }
 
         private void ActivateHierarchy(Transform child)
@@ -308,7 +296,6 @@ namespace GalvoRix.BazaarGambler
             {
                 current.gameObject.SetActive(true);
             }
-            return;
         }
     }
 }
