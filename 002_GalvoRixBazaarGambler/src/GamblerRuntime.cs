@@ -812,7 +812,7 @@ namespace GalvoRix.BazaarGambler
             if (!NetworkServer.active) yield break;
             PurchaseInteraction interaction = gameObject.GetComponent<PurchaseInteraction>();
             // The cost type comes from the chest's own marker. Without a marker it becomes None.
-            if (interaction) { interaction.available = true; interaction.Networkavailable = true; GamblerMarker marker = presentation; interaction.costType = marker ? costTypes[(int)marker.Family].costTypeIndex : CostTypeIndex.None; }
+            if (interaction) { interaction.available = true; interaction.Networkavailable = true; interaction.costType = presentation ? costTypes[(int)presentation.Family].costTypeIndex : CostTypeIndex.None; }
             NetworkIdentity identity = gameObject.GetComponent<NetworkIdentity>();
             if (identity) identity.isPingable = true;
             Type idleType = AccessTools.TypeByName("RoR2.RouletteChestController+Idle");
